@@ -26,7 +26,10 @@ namespace WelsaBex
 
         private static object NewManager()
         {
-            return Activator.CreateInstance(Type.GetTypeFromProgID("WIA.DeviceManager"));
+            // PELVETO_WIA_MANAGER names a stand-in for WIA's device manager by assembly-qualified name.
+            string standIn = Environment.GetEnvironmentVariable("PELVETO_WIA_MANAGER");
+            return Activator.CreateInstance(string.IsNullOrEmpty(standIn)
+                ? Type.GetTypeFromProgID("WIA.DeviceManager") : Type.GetType(standIn, true));
         }
 
         private static object Prop(dynamic props, string name)

@@ -17,4 +17,6 @@ mkdir -p "$here/bin"
 mkdir -p "$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run" "$HOME/Pictures"
 
 export PATH="$here/opener:$PATH"
+export PELVETO_WIA_MANAGER="${PELVETO_WIA_MANAGER-WIA.DeviceManager, WindowsStubs}"
+export STUB_SCANNERS="${STUB_SCANNERS-$HOME/scanners}"
 LD_PRELOAD="$so${LD_PRELOAD:+:$LD_PRELOAD}" exec mono "$exe" "$@"
