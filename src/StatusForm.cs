@@ -46,6 +46,7 @@ namespace WelsaBex {
         try {
           listener = new HttpListener();
           listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+          listener.Prefixes.Add("http://localhost:" + Port + "/");
           listener.Start();
         } catch (Exception e) {
           MessageBox.Show("WelsaBex could not start (port " + Port + " may be in use).\n\n" + e.Message, "WelsaBex");
