@@ -7,7 +7,7 @@ exe="$here/../src/bin/Debug/net48/WelsaBex.exe"
 so="$here/bin/libpackagefullname.so"
 
 # Builds first when the program is missing or a source is newer.
-if [ ! -f "$exe" ] || [ -n "$(find "$here/../src" "$here" -name '*.cs*' -newer "$exe")" ]; then
+if [ ! -f "$exe" ] || [ -n "$(find "$here/../src" "$here" \( -name '*.cs' -o -name '*.csproj' \) -newer "$exe")" ]; then
   dotnet build "$here/../src" -nologo -v q >&2
 fi
 mkdir -p "$here/bin"
