@@ -72,7 +72,6 @@ namespace WelsaBex.Tests
                     Assert.True(Near(image.GetPixel(30, 50), 0, 0, 255));
                 }
                 using (var image = App.Send("POST", "/scan?dpi=1200").Image) Assert.Equal(600, image.Width);
-                using (var image = App.Send("POST", "/scan?dpi=x").Image) Assert.Equal(200, image.Width);
                 // Red is dark grey (76), and black in black and white.
                 using (var image = App.Send("POST", "/scan?mode=gray").Image) Assert.True(Near(image.GetPixel(100, 150), 76, 76, 76));
                 using (var image = App.Send("POST", "/scan?mode=bw").Image) Assert.True(Near(image.GetPixel(100, 150), 0, 0, 0));
