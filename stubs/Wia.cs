@@ -4,7 +4,8 @@
 // the device ID and the "Name":
 //   page.png (any page.* image)  what lies on the glass
 //   feeder/                      the document feeder, where present: its sheets are fed in name
-//                                order, and each fed sheet is moved to output/
+//                                order, and each fed sheet is moved to output/; without it the
+//                                scanner refuses the feeder select, as a flatbed's driver does
 //   state                        "offline", "busy" or "cover-open" puts the scanner in that state
 // Transfer renders the page at the requested resolution, scaled from the image's own resolution,
 // in colour, greyscale or black and white, and hands it on as BMP.
@@ -72,7 +73,7 @@ namespace WIA
             Properties = new List<Property>
             {
                 new Property("Document Handling Capabilities", Directory.Exists(FeederFolder) ? 3 : 2),
-                new Property("Document Handling Select", 2),
+                new Property("Document Handling Select", 2, v => Directory.Exists(FeederFolder) || Convert.ToInt32(v) != 1),
                 new Property("Pages", 1)
             };
             Items = new Items(new Item(this));
@@ -197,15 +198,27 @@ namespace WIA
 
     public class Property
     {
-        internal Property(string name, object value)
+        private readonly Func<object, bool> takes;
+        private object value;
+
+        internal Property(string name, object value, Func<object, bool> takes = null)
         {
             Name = name;
-            Value = value;
+            this.value = value;
+            this.takes = takes;
         }
 
         public string Name { get; private set; }
 
-        public object Value { get; set; }
+        public object Value
+        {
+            get { return value; }
+            set
+            {
+                if (takes != null && !takes(value)) throw new COMException("The driver refuses this value.", unchecked((int)0x80070057));
+                this.value = value;
+            }
+        }
 
         internal static int Read(List<Property> properties, string name)
         {

@@ -79,16 +79,21 @@ namespace WelsaBex.Tests
         }
 
         [Fact]
-        public void FeederGivesItsSheetsInTurnThenNoContent()
+        public void FeederGivesItsSheetsInTurnThenNoContentAndAFlatbedItsGlass()
         {
             using (var app = new App()) {
                 app.Scanner("Office", Color.White, Color.Yellow, Color.Lime);
+                app.Scanner("Plain", Color.Red);
                 app.Start("--quiet").Serving();
                 using (var image = App.Send("POST", "/scan?feeder=1").Image) Assert.True(Near(image.GetPixel(50, 50), 255, 255, 0));
                 using (var image = App.Send("POST", "/scan?feeder=1").Image) Assert.True(Near(image.GetPixel(50, 50), 0, 255, 0));
                 var empty = App.Send("POST", "/scan?feeder=1");
                 Assert.Equal(204, empty.Status);
                 Assert.Empty(empty.Body);
+                // A scanner without a feeder refuses the feeder select and scans its glass.
+                var glass = App.Send("POST", "/scan?feeder=1&device=Plain");
+                Assert.Equal("image/jpeg", glass.Type);
+                using (var image = glass.Image) Assert.True(Near(image.GetPixel(50, 50), 255, 0, 0));
             }
         }
 
