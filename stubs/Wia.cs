@@ -69,11 +69,12 @@ namespace WIA
         internal Device(string folder)
         {
             Folder = folder;
+            bool feeder = Directory.Exists(FeederFolder);
             // Document handling: 1 = feeder, 2 = flatbed.
             Properties = new List<Property>
             {
-                new Property("Document Handling Capabilities", Directory.Exists(FeederFolder) ? 3 : 2),
-                new Property("Document Handling Select", 2, v => Directory.Exists(FeederFolder) || Convert.ToInt32(v) != 1),
+                new Property("Document Handling Capabilities", feeder ? 3 : 2),
+                new Property("Document Handling Select", 2, v => feeder || Convert.ToInt32(v) != 1),
                 new Property("Pages", 1)
             };
             Items = new Items(new Item(this));
