@@ -18,7 +18,7 @@ namespace WelsaBex {
       "https://invoices.example", "https://www.invoices.example",
       "http://localhost:3000", "http://127.0.0.1:3000"
     };
-    const string SiteUrl = "https://invoices.example/invoice-reader/app/";
+    public const string SiteUrl = "https://invoices.example/invoice-reader/app/";
 
     static HttpListener listener;
     static NotifyIcon tray;
@@ -209,7 +209,7 @@ namespace WelsaBex {
       res.Close();
     }
 
-    static void TestScan() {
+    public static void TestScan() {
       ThreadPool.QueueUserWorkItem(delegate {
         try {
           byte[] jpg;
@@ -246,10 +246,6 @@ namespace WelsaBex {
       try { listener.Stop(); } catch {}
       Application.Exit();
     }
-
-    public static string SiteAddress { get { return SiteUrl; } }
-
-    public static void RunTestScan() { TestScan(); }
 
     public static Icon MakeIcon() {
       using (var bmp = new Bitmap(32, 32))
@@ -415,9 +411,9 @@ namespace WelsaBex {
       scanners = new Label { Text = "", Left = 20, Top = 152, Width = 440, Height = 70, ForeColor = Color.FromArgb(75, 71, 102) };
 
       var open = new Button { Text = "Open invoice reader", Left = 20, Top = 230, Width = 170, Height = 34, FlatStyle = FlatStyle.System };
-      open.Click += delegate { try { Process.Start(Program.SiteAddress); } catch {} };
+      open.Click += delegate { try { Process.Start(Program.SiteUrl); } catch {} };
       var test = new Button { Text = "Test scan", Left = 200, Top = 230, Width = 110, Height = 34, FlatStyle = FlatStyle.System };
-      test.Click += delegate { Program.RunTestScan(); };
+      test.Click += delegate { Program.TestScan(); };
       var reload = new Button { Text = "Refresh", Left = 320, Top = 230, Width = 90, Height = 34, FlatStyle = FlatStyle.System };
       reload.Click += delegate { RefreshState(); };
 
