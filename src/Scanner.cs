@@ -73,8 +73,7 @@ namespace WelsaBex
                     dynamic dev = info.Connect();
                     // Prop gives null when the property is absent, and Convert.ToInt32(null) is 0,
                     // so the result is "no feeder".
-                    bool feeder = (Convert.ToInt32(Prop(dev.Properties, "Document Handling Capabilities")) & 1) != 0;
-                    s.Feeder = feeder;
+                    s.Feeder = (Convert.ToInt32(Prop(dev.Properties, "Document Handling Capabilities")) & 1) != 0;
                 }
                 catch { /* no feeder */ }
                 list.Add(s);
@@ -133,21 +132,19 @@ namespace WelsaBex
                     SetProp(dev.Properties, "Pages", 1);
                 }
 
-                object img;
+                dynamic img;
                 try
                 {
                     img = item.Transfer(FormatBmp);
                 }
                 catch (Exception e)
                 {
-                    int code = HResult(e);
                     // An empty feeder counts as "no page", not as an error, so callers get null.
-                    if (code == PaperEmpty) return null;
+                    if (HResult(e) == PaperEmpty) return null;
                     throw MapError(e);
                 }
 
-                byte[] result;
-                ((dynamic)img).SaveFile(file);
+                img.SaveFile(file);
                 // The using blocks dispose the Bitmap, releasing its hold on the file, before the
                 // finally block tries to delete it.
                 using (var b = new Bitmap(file))
@@ -158,9 +155,8 @@ namespace WelsaBex
                     // Quality runs from 0 to 100. 85 trades some detail for smaller files.
                     ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 85L);
                     b.Save(ms, jpg, ep);
-                    result = ms.ToArray();
+                    return ms.ToArray();
                 }
-                return result;
             }
             finally
             {
