@@ -153,7 +153,7 @@ namespace WelsaBex
                     ImageCodecInfo jpg = FindEncoder("image/jpeg");
                     var ep = new EncoderParameters(1);
                     // Quality runs from 0 to 100. 85 trades some detail for smaller files.
-                    ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 85L);
+                    ep.Param[0] = new EncoderParameter(Encoder.Quality, 85L);
                     b.Save(ms, jpg, ep);
                     return ms.ToArray();
                 }

@@ -250,7 +250,7 @@ namespace WelsaBex {
     public static Icon MakeIcon() {
       using (var bmp = new Bitmap(32, 32))
       using (var g = Graphics.FromImage(bmp)) {
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
         // rounded square, violet
         using (var path = new GraphicsPath()) {
           // The four 12 px arcs at 0 and 19 span 0..31, which gives a rounded 32×32 square.
@@ -271,7 +271,7 @@ namespace WelsaBex {
     }
 
     static void SelfTest(string logArg) {
-      var log = new System.Text.StringBuilder();
+      var log = new StringBuilder();
       log.AppendLine("version " + Version + "  packaged=" + Packaged.Is);
       if (Packaged.Is) {
         try {
@@ -303,7 +303,7 @@ namespace WelsaBex {
   // True when running as a packaged (Microsoft Store) app.
   static class Packaged {
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    static extern int GetCurrentPackageFullName(ref int length, System.Text.StringBuilder name);
+    static extern int GetCurrentPackageFullName(ref int length, StringBuilder name);
 
     static bool? cached;
     public static bool Is {
